@@ -1111,24 +1111,3 @@ public class LamplighterAI : EnemyAI
     }
 }
 
-/// <summary>The flashbang side: is the detonation what's stunning this time.</summary>
-[HarmonyLib.HarmonyPatch(typeof(StunGrenadeItem), nameof(StunGrenadeItem.StunExplosion))]
-internal static class FlashPatch
-{
-    internal static bool InFlash;
-
-    /// <summary>
-    /// Set before StunExplosion runs so SetEnemyStunned can tell a flashbang from any other stun; a
-    /// finalizer resets it even when the explosion throws, so a failed detonation never leaves
-    /// every later stun treated as a flash.
-    /// </summary>
-    private static void Prefix()
-    {
-        InFlash = true;
-    }
-
-    private static void Finalizer()
-    {
-        InFlash = false;
-    }
-}
