@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -67,6 +68,18 @@ namespace Lamplighter.Tests
                 Engine.Step(dt);
             }
             return condition();
+        }
+
+        /// <summary>Runs frames until the condition holds or the time is up, and returns each state it was in.</summary>
+        protected static List<int> States(LamplighterAI ai, Func<bool> until, float seconds)
+        {
+            var seen = new List<int> { ai.currentBehaviourStateIndex };
+            RunUntil(() =>
+            {
+                if (seen[^1] != ai.currentBehaviourStateIndex) seen.Add(ai.currentBehaviourStateIndex);
+                return until();
+            }, seconds);
+            return seen;
         }
 
         /// <summary>Sets a setting for the test, putting it back afterwards.</summary>
