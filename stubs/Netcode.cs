@@ -82,6 +82,9 @@ namespace Unity.Netcode
 
         internal CustomMessagingManager(NetworkManager owner) { _owner = owner; }
 
+        /// <summary>Stand-in only: the name of each message this manager handled, in order.</summary>
+        public readonly List<string> Received = new();
+
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate handler) => _handlers[name] = handler;
         public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
 
@@ -91,6 +94,7 @@ namespace Unity.Netcode
             if (target == null || !target.CustomMessagingManager._handlers.TryGetValue(name, out var handler)) return;
             var previous = NetworkManager.Singleton;
             target.SetSingleton();
+            target.CustomMessagingManager.Received.Add(name);
             try { handler(_owner.LocalClientId, new FastBufferReader(writer.ToArray())); }
             finally { previous?.SetSingleton(); }
         }
