@@ -32,10 +32,7 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    public sealed class PluginInfo
-    {
-        public BepInPlugin Metadata { get; set; }
-    }
+    public sealed class PluginInfo { }
 
     public static class Paths
     {

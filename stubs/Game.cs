@@ -109,8 +109,6 @@ public class HUDManager : NetworkBehaviour
 
 public class SelectableLevel : ScriptableObject
 {
-    public string PlanetName;
-    public int levelID;
 }
 
 public class EnemyBehaviourState
@@ -175,10 +173,9 @@ public abstract class EnemyAI : NetworkBehaviour
     public int enemyHP = 3;
     public float AIIntervalTime = 0.2f, updatePositionThreshold = 1f, syncMovementSpeed = 0.22f, exitVentAnimationTime = 1f;
     public EnemyBehaviourState[] enemyBehaviourStates;
-    public int currentBehaviourStateIndex, previousBehaviourStateIndex;
-    public bool isEnemyDead, ventAnimationFinished, movingTowardsTargetPlayer;
+    public int currentBehaviourStateIndex;
+    public bool isEnemyDead, ventAnimationFinished;
     public float stunNormalizedTimer;
-    public PlayerControllerB stunnedByPlayer;
     public NavMeshAgent agent;
     public AISearchRoutine currentSearch;
     public Vector3 destination;
@@ -220,7 +217,6 @@ public abstract class EnemyAI : NetworkBehaviour
             position = RoundManager.Instance.GetNavMeshPosition(position, RoundManager.Instance.navHit, 1.75f);
             if (!RoundManager.Instance.GotNavMeshPositionResult) return false;
         }
-        movingTowardsTargetPlayer = false;
         destination = position;
         return true;
     }
@@ -238,11 +234,7 @@ public abstract class EnemyAI : NetworkBehaviour
         if (search != null) search.inProgress = false;
     }
 
-    public void SwitchToBehaviourState(int stateIndex)
-    {
-        previousBehaviourStateIndex = currentBehaviourStateIndex;
-        currentBehaviourStateIndex = stateIndex;
-    }
+    public void SwitchToBehaviourState(int stateIndex) => currentBehaviourStateIndex = stateIndex;
 
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
@@ -253,7 +245,6 @@ public abstract class EnemyAI : NetworkBehaviour
     {
         if (isEnemyDead || !enemyType.canBeStunned) return;
         stunNormalizedTimer = setToStunned ? setToStunTime : 0f;
-        stunnedByPlayer = setStunnedByPlayer;
         if (setToStunned && enemyType.stunSFX != null && creatureSFX != null) creatureSFX.PlayOneShot(enemyType.stunSFX);
     }
 

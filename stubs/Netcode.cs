@@ -28,7 +28,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
         public bool IsServer { get; private set; }
         public bool IsHost => IsServer;
-        public bool IsClient => IsListening;
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => (_host ?? this)._clients;

@@ -38,8 +38,6 @@ namespace UnityEngine
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name;
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var copy = Instantiate(original, null, false);
@@ -51,7 +49,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
-            if (original is ScriptableObject so) return (T)(Object)so.Clone();
             var source = original is GameObject g ? g : ((Component)(Object)original).gameObject;
             var map = new Dictionary<Object, Object>();
             var copy = GameObject.CopyTree(source, map);
@@ -81,7 +78,6 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-        internal ScriptableObject Clone() => (ScriptableObject)MemberwiseClone();
     }
 
     public sealed class GameObject : Object
@@ -99,7 +95,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;

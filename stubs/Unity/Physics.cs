@@ -150,8 +150,6 @@ namespace UnityEngine.AI
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
-
         /// <summary>The nearest point on the top face of a non-trigger BoxCollider within maxDistance.</summary>
         public static bool SamplePosition(Vector3 source, out NavMeshHit hit, float maxDistance, int areaMask)
         {
@@ -178,24 +176,21 @@ namespace UnityEngine.AI
         public bool autoBraking = true;
         public ObstacleAvoidanceType obstacleAvoidanceType;
         public Vector3 destination { get; set; }
-        public bool hasPath { get; private set; }
-        public bool isOnNavMesh => true;
+        private bool _walking;
 
         public bool SetDestination(Vector3 target)
         {
             destination = target;
-            hasPath = true;
+            _walking = true;
             return true;
         }
 
-        public void ResetPath() => hasPath = false;
-
         private void Update()
         {
-            if (!hasPath) return;
+            if (!_walking) return;
             var to = destination - transform.position;
             float d = to.magnitude;
-            if (d <= stoppingDistance) { hasPath = false; return; }
+            if (d <= stoppingDistance) { _walking = false; return; }
             transform.position += to * (Math.Min(speed * Time.deltaTime, d - stoppingDistance) / d);
         }
     }

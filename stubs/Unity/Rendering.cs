@@ -23,7 +23,6 @@ namespace UnityEngine
         public bool GetBool(string name) => _bools.TryGetValue(name, out var v) && v;
         public void SetBool(string name, bool value) { _bools = new Dictionary<string, bool>(_bools) { [name] = value }; }
         public void SetTrigger(string name) => SetBool(name, true);
-        public void ResetTrigger(string name) => SetBool(name, false);
     }
 
     public sealed class Material : Object
