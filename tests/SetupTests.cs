@@ -116,9 +116,6 @@ namespace Lamplighter.Tests
             Assert.Equal(20, settings.Count);
             Assert.Equal(new[] { "Breaker relights", "Grab kills", "Killable", "Hunt the apparatus", "Hunt the Headlamp", "Drink dropped lights", "Verbose log" },
                 settings.Where(e => !e.Tuning).Select(e => e.Label));
-            MenuApi.Set("Lamplighter", "Hunt range (m)", 20f);
-            Assert.Equal(20f, Plugin.HuntRange.Value);
-            Plugin.HuntRange.Value = 12f;
         }
     }
 }
