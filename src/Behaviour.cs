@@ -1110,4 +1110,3 @@ public class LamplighterAI : EnemyAI
         }
     }
 }
-
