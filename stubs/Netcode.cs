@@ -155,7 +155,6 @@ namespace Unity.Netcode
     {
         private static ulong _nextId = 1;
         public ulong NetworkObjectId { get; private set; }
-        public bool IsSpawned => NetworkObjectId != 0;
 
         public void Spawn(bool destroyWithScene = false)
         {

@@ -98,7 +98,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
-        public bool activeSelf => _active;
         public bool activeInHierarchy => !destroyed && _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -209,15 +208,13 @@ namespace UnityEngine
 
     public sealed class Transform : Component, IEnumerable
     {
-        internal readonly List<Transform> Children = new();
-        private Transform _parent;
+        [NonSerialized] internal readonly List<Transform> Children = new();
+        [NonSerialized] private Transform _parent;
         public Vector3 localPosition = Vector3.zero;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
+        public Transform parent => _parent;
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)
@@ -277,7 +274,7 @@ namespace UnityEngine
                 bool engine = type.Namespace != null && type.Namespace.StartsWith("UnityEngine");
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.Name == "Children" || f.Name == "_parent" || f.IsNotSerialized) continue;
+                    if (f.IsNotSerialized) continue;
                     if (!engine && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     var v = f.GetValue(from);
                     if (v is Object o && o is not null && map.TryGetValue(o, out var mapped)) v = mapped;
