@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using Headlamp;
 using Lamplighter.Example;
 using UnityEngine;
@@ -63,10 +65,18 @@ namespace Lamplighter.Tests
             headlamp.beam = go.AddComponent<Light>();
             headlamp.beam.intensity = 3f;
             Engine.Step(1.6f);
-            At(headlamp, 10f);
-            Assert.InRange(headlamp.beam.intensity, 0f, 3f);
+            var seen = new List<float>();
+            for (int i = 0; i < 10; i++)
+            {
+                At(headlamp, 10f);
+                seen.Add(headlamp.beam.intensity);
+            }
+            Assert.All(seen, v => Assert.InRange(v, 0f, 3f));
+            Assert.True(seen.Max() > 0.3f, "the beam sank to nothing");
             At(headlamp, 3f);
             Assert.Equal(0f, headlamp.beam.intensity);
+            At(headlamp, 30f);
+            Assert.Equal(3f, headlamp.beam.intensity);
         }
     }
 }
