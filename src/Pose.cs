@@ -90,10 +90,13 @@ internal sealed class Pose
 
         // Everything this class poses, for putting back next tick. Done before anything rotates, or the captured
         // "rest" pose would already be bent over. GetComponentsInChildren walks the whole hierarchy from the root, so
-        // this covers every bone there is.
+        // this covers every bone there is. The root itself is left out: the AI places and turns it.
         foreach (var t in root.GetComponentsInChildren<Transform>(true))
         {
-            _rest.Add((t, t.localRotation));
+            if (t != root)
+            {
+                _rest.Add((t, t.localRotation));
+            }
         }
 
         _hipsRest = _hips.localPosition;

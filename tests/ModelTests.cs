@@ -71,10 +71,13 @@ namespace Lamplighter.Tests
             Assert.True(most - least > 0.2f);
             Assert.Contains(ai.creatureSFX.Played, c => c.name.StartsWith("Lamplighter_step"));
 
-            // The drink: the right hand goes up to the lamp.
+            // The drink: the right hand goes up to the lamp, and it stands turned to face it.
             float before = Vector3.Distance(Bone("Hand.R").position, lamp);
             Host.Run(1f);
             Assert.True(Vector3.Distance(Bone("Hand.R").position, lamp) < before - 0.5f);
+            var toLamp = lamp - ai.transform.position;
+            toLamp.y = 0f;
+            Assert.True(Vector3.Angle(Bone("Model").forward, toLamp) < 10f);
 
             // Dazzled: both hands before the ember.
             ai.SetEnemyStunned(true, 30f);
