@@ -155,6 +155,7 @@ public class LamplighterAI : EnemyAI
         if (IsServer)
         {
             Net.UseOwnSettings();
+            enemyType.canDie = Plugin.Killable.Value;
         }
 
         Plugin.Log.LogInfo($"Lamplighter: spawned ({(IsServer ? "host" : "client")}) at {transform.position}, "

@@ -40,16 +40,20 @@ namespace Lamplighter.Tests
         [Fact]
         public void NotKillableItKeepsItsHp()
         {
-            var ai = Spawn(new Vector3(0f, 0f, 20f));
-            ai.enemyType.canDie = false;
+            // Killable off in the menu: the next one spawned can't die, and on again, the next one can.
+            MenuApi.Set("Lamplighter", "Killable", false);
             try
             {
+                var ai = Spawn(new Vector3(0f, 0f, 20f));
                 ai.HitEnemy(10, Round.Player);
                 Assert.Equal(6, ai.enemyHP);
                 Assert.False(ai.isEnemyDead);
                 Assert.True(Played(ai.creatureVoice, "hit"));
             }
-            finally { ai.enemyType.canDie = true; }
+            finally { MenuApi.Set("Lamplighter", "Killable", true); }
+            var next = Spawn(new Vector3(0f, 0f, 24f));
+            next.HitEnemy(10, Round.Player);
+            Assert.True(next.isEnemyDead);
         }
 
         [Fact]
