@@ -38,7 +38,7 @@ internal static class Wav
                     if (len > 16) r.ReadBytes(len - 16);
                 }
                 else if (id == "data") { data = r.ReadBytes(len); break; }
-                else r.ReadBytes(len);
+                else r.ReadBytes(len + (len & 1)); // an odd-sized chunk is followed by a pad byte
             }
             if (data == null || bits != 16) { Plugin.Log.LogError($"Lamplighter: sound {name} isn't 16-bit PCM."); return null; }
 

@@ -23,18 +23,23 @@ namespace Lamplighter.Tests
         [Fact]
         public void WavReadsOnly16BitPcm()
         {
-            var clip = Wav.Load(new MemoryStream(Wave(16, extendedFmt: true, -32768, 16384, 0, 32767)), "stereo");
+            var clip = Wav.Load(new MemoryStream(Wave(16, extendedFmt: true, 4, -32768, 16384, 0, 32767)), "stereo");
             Assert.Equal((2, 2, 22050), (clip.samples, clip.channels, clip.frequency));
             var data = new float[4];
             clip.GetData(data, 0);
             Assert.Equal(new[] { -1f, 0.5f, 0f, 32767f / 32768f }, data);
 
-            Assert.Null(Wav.Load(new MemoryStream(Wave(8, extendedFmt: false, 0, 0)), "eight"));
+            // An odd-sized chunk is followed by its pad byte.
+            clip = Wav.Load(new MemoryStream(Wave(16, extendedFmt: false, 5, 16384, -16384)), "odd");
+            clip.GetData(data, 0);
+            Assert.Equal(new[] { 0.5f, -0.5f }, data.Take(2));
+
+            Assert.Null(Wav.Load(new MemoryStream(Wave(8, extendedFmt: false, 4, 0, 0)), "eight"));
             Assert.Contains("[Error:Lamplighter] Lamplighter: sound eight isn't 16-bit PCM.", Log);
         }
 
-        /// <summary>A stereo wav at 22050 Hz with a LIST chunk before its data.</summary>
-        private static byte[] Wave(short bits, bool extendedFmt, params short[] samples)
+        /// <summary>A stereo wav at 22050 Hz with a LIST chunk of listSize bytes (and its pad byte) before its data.</summary>
+        private static byte[] Wave(short bits, bool extendedFmt, int listSize, params short[] samples)
         {
             var body = new MemoryStream();
             var w = new BinaryWriter(body);
@@ -42,7 +47,7 @@ namespace Lamplighter.Tests
             w.Write(extendedFmt ? 18 : 16);
             w.Write((short)1); w.Write((short)2); w.Write(22050); w.Write(22050 * 4); w.Write((short)4); w.Write(bits);
             if (extendedFmt) w.Write((short)0);
-            w.Write("LIST"u8.ToArray()); w.Write(4); w.Write("INFO"u8.ToArray());
+            w.Write("LIST"u8.ToArray()); w.Write(listSize); w.Write(new byte[listSize + listSize % 2]);
             w.Write("data"u8.ToArray()); w.Write(samples.Length * 2);
             foreach (var s in samples) w.Write(s);
             var file = new MemoryStream();
