@@ -554,7 +554,8 @@ public class LamplighterAI : EnemyAI
             Plugin.Log.LogInfo($"Lamplighter: grabs {player.playerUsername}.");
         }
 
-        GrabbableObject lit = _target;
+        // Only the light it chased is drained; anyone else who walks into it keeps theirs.
+        GrabbableObject lit = player == _targetHolder ? _target : null;
         // Covers the whole grab plus three seconds after, so the victim's own collision reports
         // cannot start a second grab as soon as Grab ends.
         _noBumpUntil = Time.time + GrabTime + 3f;

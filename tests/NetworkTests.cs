@@ -77,15 +77,21 @@ namespace Lamplighter.Tests
             Round.Network.SetSingleton();
             var ai = Spawn(new Vector3(3f, 0f, 8f));
             Host.Run(1f);
+            // It is drawn to the host player's light when the guest walks into it.
+            Host.Switch(Round.Flashlight, true);
+            Assert.True(RunUntil(() => ai.currentBehaviourStateIndex == LamplighterAI.Drawn, 5f));
             _client.SetSingleton();
             GameNetworkManager.Instance.localPlayerController = _clientPlayer;
             _clientPlayer.transform.position = ai.transform.position + Vector3.right * 0.3f;
             Engine.Step(0.05f);
             Assert.Contains(Prefix + "Bump", Round.Network.CustomMessagingManager.Received);
             Assert.Equal(LamplighterAI.Grab, ai.currentBehaviourStateIndex);
+            Round.Network.SetSingleton();
             Host.Run(1f);
             Assert.True(_clientPlayer.isPlayerDead);
             Assert.False(Round.Player.isPlayerDead);
+            Host.Run(0.5f);
+            Assert.False(Round.Flashlight.insertedBattery.empty);
         }
 
         [Fact]
