@@ -9,10 +9,10 @@ namespace Lamplighter
     /// The GUID also names the Harmony instance below; keeping them equal keeps this mod's patches
     /// identifiable.
     /// </summary>
-    [BepInPlugin("zenlebex.lethalcompany.lamplighter", "Lamplighter", "0.1.0")]
+    [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, PluginInfo.Version)]
     [BepInDependency("evaisa.lethallib", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("zenlebex.lethalcompany.headlamp", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("zenlebex.lethalcompany.modmenu", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(MenuHooks.ModMenuGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         internal static BepInEx.Logging.ManualLogSource Log;
@@ -37,7 +37,7 @@ namespace Lamplighter
         internal static ConfigEntry<float> HumVolume;
         internal static ConfigEntry<bool> VerboseLog;
 
-        private readonly Harmony _harmony = new Harmony("zenlebex.lethalcompany.lamplighter");
+        private readonly Harmony _harmony = new Harmony(PluginInfo.Guid);
 
         private void Awake()
         {
@@ -108,7 +108,7 @@ namespace Lamplighter
 
             // Menu hooks are registered only when the menu plugin is present, so its types are
             // never touched otherwise.
-            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("zenlebex.lethalcompany.modmenu"))
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(MenuHooks.ModMenuGuid))
             {
                 MenuHooks.Register();
             }
