@@ -95,9 +95,9 @@ namespace Lamplighter
                 messaging.RegisterNamedMessageHandler(MsgLook, OnLook);
                 messaging.RegisterNamedMessageHandler(MsgGrab, OnGrab);
                 messaging.RegisterNamedMessageHandler(MsgDrain, OnDrain);
-                // The request goes to client id 0, which is the server's id; the handler for the
-                // reply is registered first so the answer cannot arrive unhandled.
-                Send(MsgConfigRequest, 0, null);
+                // The request goes to the server's client id; the handler for the reply is
+                // registered first so the answer cannot arrive unhandled.
+                Send(MsgConfigRequest, NetworkManager.ServerClientId, null);
             }
 
             // Set only after a full registration, so an early return above lets a later call try
@@ -254,14 +254,14 @@ namespace Lamplighter
         /// <summary>Reports a bump on the enemy to the host.</summary>
         internal static void Bump(ulong enemy)
         {
-            // On the host the bump is handled directly with sender 0, the server's own id,
+            // On the host the bump is handled directly with the server's own client id as sender,
             // matching what the MsgBump handler would pass.
             if (IsHost)
             {
-                Find(enemy)?.HostBumped(0);
+                Find(enemy)?.HostBumped(NetworkManager.ServerClientId);
                 return;
             }
-            Send(MsgBump, 0, w => w.WriteValueSafe(enemy));
+            Send(MsgBump, NetworkManager.ServerClientId, w => w.WriteValueSafe(enemy));
         }
 
         /// <summary>Drains a held item's light here and on every client.</summary>
