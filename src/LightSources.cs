@@ -178,7 +178,7 @@ internal static class LightSources
             // The hit point is moved 0.2 m off the surface along its normal, so the sight check
             // does not hit the surface it lands on.
             if (!los && Physics.Raycast(beam.position, beam.forward, out var hit, 20f, mask, QueryTriggerInteraction.Ignore))
-                los = (hit.point - eye).sqrMagnitude < 40f * 40f
+                los = (hit.point - eye).sqrMagnitude < MaxRange * MaxRange
                       && !Physics.Linecast(eye, hit.point + hit.normal * 0.2f, mask, QueryTriggerInteraction.Ignore);
         }
         if (!los) return 0f;
