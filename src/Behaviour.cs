@@ -289,11 +289,11 @@ public class LamplighterAI : EnemyAI
         SwitchToBehaviourState(state);
     }
 
-    // --- 1. Attention: the best lit thing near its eyes. ---
+    // --- Attention: the best lit thing near its eyes. ---
 
     private void Look(float dt)
     {
-        LightSources.Seen seen = LightSources.Best(eye.position, _target, out float explain);
+        LightSources.Seen seen = LightSources.Best(eye.position, _target, out _);
         if (seen.Item != null)
         {
             if (seen.Item != _target && Plugin.VerboseLog.Value)
@@ -323,7 +323,7 @@ public class LamplighterAI : EnemyAI
         }
     }
 
-    // --- 2. Hunger: lamps first, then anything dropped. ---
+    // --- Hunger: lamps first, then anything dropped. ---
 
     private void Feed(float dt)
     {
@@ -471,7 +471,7 @@ public class LamplighterAI : EnemyAI
         }
     }
 
-    // --- 3+4. Drawn to a lit thing; lunging if its light grew. ---
+    // --- Drawn to a lit thing; lunging if its light grew. ---
 
     private void Chase(float dt)
     {
@@ -545,7 +545,7 @@ public class LamplighterAI : EnemyAI
         }
     }
 
-    // --- 6. The grab, from the host. ---
+    // --- The grab, from the host. ---
 
     private void GrabPlayer(PlayerControllerB player)
     {
@@ -690,7 +690,7 @@ public class LamplighterAI : EnemyAI
         }
     }
 
-    private System.Collections.IEnumerator GrabSounds()
+    private IEnumerator GrabSounds()
     {
         // Timed so the kill sound lands just before GrabLocal's 0.9 s hit.
         yield return new WaitForSeconds(0.9f - 0.05f);
@@ -700,9 +700,9 @@ public class LamplighterAI : EnemyAI
         }
 
         Play(creatureVoice, "kill", 1f);
-        // Sets the flare to the grab reach value, 1.6, so the ember burns 2.6 times brighter and
-        // fades at 0.8 a second, gone in two seconds.
-        _flare = GrabReach;
+        // A flare of 1.6 makes the ember burn 2.6 times brighter; it fades at 0.8 a second, gone in
+        // two seconds.
+        _flare = 1.6f;
 
         if (_hum != null)
         {
@@ -716,7 +716,7 @@ public class LamplighterAI : EnemyAI
         }
     }
 
-    private System.Collections.IEnumerator GrabLocal(PlayerControllerB me)
+    private IEnumerator GrabLocal(PlayerControllerB me)
     {
         me.JumpToFearLevel(1f);
 
